@@ -15,6 +15,7 @@ namespace Code
         // Start is called before the first frame update
         IEnumerator Start()
         {
+            image = GetComponent<RawImage>();
             yield return new WaitForSeconds(fadeDelay);
             // Alpha can fall below 0 on the last step; a fadeSpeed of 0 makes this loop forever.
             while (image.color.a > 0)

@@ -1,0 +1,13 @@
+namespace Code
+{
+    public enum InstructionType
+    {
+        XOR,
+        EVICT,
+        INV,
+        STORE,
+        SWEEP,
+        MOV,
+        ECHO
+    }
+}
