@@ -164,10 +164,10 @@ namespace Host
             return op;
         }
 
-        private static GameObject Make(string name, object parent, params Type[] components)
+        private static GameObject Make(string name, GameObject parent, params Type[] components)
         {
             var gameObject = new GameObject(name, components);
-            gameObject.transform.SetParent((parent as GameObject)?.transform);
+            gameObject.transform.SetParent(parent?.transform);
             return gameObject;
         }
 
@@ -230,7 +230,7 @@ namespace Host
                         break;
                 }
             }
-            catch (Exception e) when (e is InvalidOperationException or IndexOutOfRangeException or ArgumentException or FormatException)
+            catch (Exception e) when (e is InvalidOperationException or IndexOutOfRangeException or ArgumentException or FormatException or TargetInvocationException)
             {
                 Console.WriteLine($"cannot {command}: {e.Message}");
             }

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine.InputSystem;
 using UnityEngine.Rendering;
@@ -156,8 +155,9 @@ namespace UnityEngine
         {
             frameCount++;
             Time.time += Time.deltaTime;
+            // A snapshot, filtered as it is walked, so a behaviour disabled by an earlier one is skipped.
             var behaviours = objects.SelectMany(go => go.components.OfType<Behaviour>()).ToList();
-            foreach (var behaviour in behaviours.Where(b => b.enableRan && !b.started).ToList())
+            foreach (var behaviour in behaviours.Where(b => b.enableRan && !b.started))
             {
                 behaviour.started = true;
                 if (Call(behaviour, "Start") is IEnumerator routine)
@@ -167,7 +167,7 @@ namespace UnityEngine
             }
             foreach (var message in new[] { "FixedUpdate", "Update" })
             {
-                foreach (var behaviour in behaviours.Where(b => b.enableRan && b.started).ToList())
+                foreach (var behaviour in behaviours.Where(b => b.enableRan && b.started))
                 {
                     Call(behaviour, message);
                 }
@@ -185,7 +185,7 @@ namespace UnityEngine
                     Step(coroutine);
                 }
             }
-            foreach (var source in FindSources())
+            foreach (var source in Object.FindObjectsByType<AudioSource>(FindObjectsInactive.Include, FindObjectsSortMode.None))
             {
                 source.Advance(Time.deltaTime);
             }
@@ -198,11 +198,6 @@ namespace UnityEngine
                 MakeAsset(gameObject);
             }
             destroyQueue.Clear();
-        }
-
-        private static IEnumerable<AudioSource> FindSources()
-        {
-            return Object.FindObjectsByType<AudioSource>(FindObjectsInactive.Include, FindObjectsSortMode.None);
         }
 
         /// <summary>
@@ -228,7 +223,7 @@ namespace UnityEngine
             {
                 text.Append(component switch
                 {
-                    TMP_Text label => $" \"{Regex.Replace(label.text, "\n", " ")}\"",
+                    TMP_Text label => $" \"{label.text.Replace("\n", " ")}\"",
                     Image image => $" [{image.sprite?.name ?? "image"} {(image.enabled ? "on" : "off")}]",
                     RawImage image => $" [color {image.color}]",
                     SpriteRenderer renderer => $" [size {renderer.size} color {renderer.color}]",
