@@ -58,7 +58,7 @@ namespace Code
             
             
             // play random clip when complete
-            if (Mathf.Approximately(fadeRatio, 1f))
+            if (!audioSource.isPlaying && audioSource.time == 0f)
             {
                 audioSource.clip = tracks[UnityEngine.Random.Range(0, tracks.Length)];
                 audioSource.Play();

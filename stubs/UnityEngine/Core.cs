@@ -318,8 +318,12 @@ namespace UnityEngine
         {
             if (!playing || clip == null)
                 return;
-            time = Math.Min(time + deltaTime, clip.length);
-            playing = time < clip.length;
+            time += deltaTime;
+            if (time >= clip.length)
+            {
+                // A clip that plays to its end stops, and its time goes back to zero.
+                Stop();
+            }
         }
     }
 
