@@ -202,7 +202,7 @@ namespace Code
             // The readout is plain concatenation, and later removals use string Replace, so any
             // register whose name is inside another's loses characters from that other too.
             cacheReadout.text += register;
-            currentCacheRatio.value = (float) CurrentSize() / (float) maxCacheSize;
+            currentCacheRatio.value = (float) CurrentSize() / maxCacheSize;
             cacheSize.text = CurrentSize().ToString();
 
             return true;
@@ -220,7 +220,7 @@ namespace Code
             registerQueue.RemoveAt(0);
             
             cacheReadout.text = cacheReadout.text.Replace(removedRegister, "");
-            currentCacheRatio.value = (float) CurrentSize() / (float) maxCacheSize;
+            currentCacheRatio.value = (float) CurrentSize() / maxCacheSize;
             cacheSize.text = CurrentSize().ToString();
         }
 
@@ -239,7 +239,7 @@ namespace Code
                 activeCache.Remove(register);
                 
                 cacheReadout.text = cacheReadout.text.Replace(register, "");
-                currentCacheRatio.value = (float) CurrentSize() / (float) maxCacheSize;
+                currentCacheRatio.value = (float) CurrentSize() / maxCacheSize;
                 cacheSize.text = CurrentSize().ToString();
 
                 return true;
@@ -271,7 +271,7 @@ namespace Code
                 }
             }
             
-            currentCacheRatio.value = (float) CurrentSize() / (float) maxCacheSize;
+            currentCacheRatio.value = (float) CurrentSize() / maxCacheSize;
             cacheSize.text = CurrentSize().ToString();
         }
 
@@ -286,7 +286,7 @@ namespace Code
             registerQueue.Clear();
             cacheReadout.text = "";
             // CurrentSize is 0 here, so this resets the ratio to 0.
-            currentCacheRatio.value = (float) CurrentSize() / (float) maxCacheSize;
+            currentCacheRatio.value = (float) CurrentSize() / maxCacheSize;
             cacheSize.text = CurrentSize().ToString();
         }
 
@@ -308,7 +308,7 @@ namespace Code
                     activeCache.Add("~", size);
                 }
                 
-                currentCacheRatio.value = (float) CurrentSize() / (float) maxCacheSize;
+                currentCacheRatio.value = (float) CurrentSize() / maxCacheSize;
                 cacheSize.text = CurrentSize().ToString();
                 cacheReadout.text += "~";
                 return true;
@@ -322,7 +322,7 @@ namespace Code
         public void ReleaseTemp(int size)
         {
             activeCache["~"] -= size;
-            currentCacheRatio.value = (float) CurrentSize() / (float) maxCacheSize;
+            currentCacheRatio.value = (float) CurrentSize() / maxCacheSize;
             cacheReadout.text = cacheReadout.text.Replace("~", "");
             cacheSize.text = CurrentSize().ToString();
         }

@@ -184,8 +184,7 @@ namespace Code
                 {
                     // Each output register costs the full cacheCost, so two outputs at cost 3 add
                     // 6.
-                    var size = Mathf.RoundToInt(inst.data.cacheCost);
-                    if (cache.AddToCache(reg, size))
+                    if (cache.AddToCache(reg, inst.data.cacheCost))
                     {
                         feedbackText.text = $"{inst.data.type}";
                         yield return new WaitForSeconds(delay);

@@ -45,7 +45,7 @@ namespace Code
         public void OnBeginDrag(PointerEventData eventData)
         {
             // we only want to remove from the queue if we are picking up an object from the slot
-            if (transform.parent.TryGetComponent<InstructionDropZone>(out var zone))
+            if (transform.parent.TryGetComponent<InstructionDropZone>(out _))
             {
                 executor.RemoveFromQueue(Instruction);
             }
