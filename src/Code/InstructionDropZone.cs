@@ -56,14 +56,14 @@ namespace Code
                 return;
             }
 
-            Transform nextIndex = transform.parent.GetChild(targetSlotIndex);
-            if (nextIndex.childCount > 0)
+            Transform nextSlot = transform.parent.GetChild(targetSlotIndex);
+            if (nextSlot.childCount > 0)
             {
-                var nextObject = nextIndex.GetChild(0);
+                var nextObject = nextSlot.GetChild(0);
                 ShiftObjectsDown(nextObject, targetSlotIndex + 1);
             }
 
-            objectToMove.SetParent(nextIndex, false);
+            objectToMove.SetParent(nextSlot, false);
         }
     }
 }
