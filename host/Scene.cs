@@ -1,4 +1,4 @@
-// Stands in for the Unity player and the scene file: builds the scene of shared/scene.md in code,
+// Stands in for the Unity player and the scene file: builds the game's scene in code,
 // as the inspector sets it, and turns typed commands into the player's clicks, drags and keys.
 using System;
 using System.Linq;

@@ -8,7 +8,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The rules and error paths that the jobs rest on, each once.
+    /// The rules and error paths that play rests on, each once.
     /// </summary>
     public class RuleTests : GameTest
     {

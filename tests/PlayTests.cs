@@ -7,9 +7,9 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// One test for each job of shared/jobs.md, played through host/ as the player plays it.
+    /// One test for each thing the player does, played through host/ as the player plays it.
     /// </summary>
-    public class JobTests : GameTest
+    public class PlayTests : GameTest
     {
         private static readonly string[] SolveHelloCache = { "click NEXTPUZZLE", "drag 0 SLOT0", "drag 0 SLOT1", "click RUN", "wait 2" };
 
